@@ -1,8 +1,4 @@
-using Firebase.Auth;
-using Firebase.Auth.Providers;
 using Google.Apis.Auth.OAuth2;
-using Google.Cloud.Firestore;
-using Google.Cloud.Firestore.V1;
 using Google.Cloud.Storage.V1;
 using Newtonsoft.Json;
 using System;
@@ -17,7 +13,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Forms;
 using System.Windows.Media.Effects;
-using static Google.Cloud.Firestore.V1.StructuredAggregationQuery.Types.Aggregation.Types;
 using MessageBox = System.Windows.MessageBox;
 
 namespace SelveVex

@@ -22,11 +22,11 @@ namespace SelveVex
     /// </summary>
     public partial class Settings : Page
     {
-        private MainWindow MW;
+        private MainWindow mainWindow;
 
-        public Settings(MainWindow M)
+        public Settings(MainWindow mainWindow)
         {
-            MW = M;
+            this.mainWindow = mainWindow;
             InitializeComponent();
         }
 
@@ -57,22 +57,22 @@ namespace SelveVex
 
         private async Task LaunchMainAppAsync(string pathValue)
         {
-            var mainAppPath = pathValue + "/ObmelorCompressed";
-            var extractPath = System.IO.Path.Combine(Path.GetDirectoryName(mainAppPath), "Obmelor");
-            var TargetPath = System.IO.Path.Combine(Path.GetDirectoryName(mainAppPath), "Obmelor/Obmelor");
+            var archivePath = pathValue + "/ObmelorCompressed";
+            var installPath = System.IO.Path.Combine(Path.GetDirectoryName(archivePath), "Obmelor");
+            var targetPath = System.IO.Path.Combine(Path.GetDirectoryName(archivePath), "Obmelor/Obmelor");
             try
             {
                 var credential = GoogleCredential.FromJson(FirebaseKeyJson)
                     .CreateScoped("https://www.googleapis.com/auth/devstorage.read_only");
                 var storage = await StorageClient.CreateAsync(credential);
-                var _bucketName = "installer-storage.example";
+                var bucketName = "installer-storage.example";
                 var objectPath = "Builds/Obmelor.zip";
                 var bootstrapperObjectPath = "Installer/Obmelor.exe";
-                var bootstrapperUrl = $"https://firebasestorage.googleapis.com/v0/b/{_bucketName}/o/{Uri.EscapeDataString(bootstrapperObjectPath)}?alt=media";
-                var logoUrl = $"https://firebasestorage.googleapis.com/v0/b/{_bucketName}/o/{Uri.EscapeDataString(objectPath)}?alt=media";
+                var bootstrapperUrl = $"https://firebasestorage.googleapis.com/v0/b/{bucketName}/o/{Uri.EscapeDataString(bootstrapperObjectPath)}?alt=media";
+                var buildUrl = $"https://firebasestorage.googleapis.com/v0/b/{bucketName}/o/{Uri.EscapeDataString(objectPath)}?alt=media";
 
-                var obj = await storage.GetObjectAsync(_bucketName, objectPath);
-                logoUrl = $"https://firebasestorage.googleapis.com/v0/b/{_bucketName}/o/{Uri.EscapeDataString(objectPath)}?alt=media";
+                var obj = await storage.GetObjectAsync(bucketName, objectPath);
+                buildUrl = $"https://firebasestorage.googleapis.com/v0/b/{bucketName}/o/{Uri.EscapeDataString(objectPath)}?alt=media";
                 using (var client = new HttpClient())
                 {
                     // 1. Download Logic with Progress
@@ -84,14 +84,14 @@ namespace SelveVex
                     try
                     {
                         // ResponseHeadersRead tells us to start reading as soon as the headers arrive
-                        var response = await client.GetAsync(logoUrl, HttpCompletionOption.ResponseHeadersRead);
+                        var response = await client.GetAsync(buildUrl, HttpCompletionOption.ResponseHeadersRead);
                         response.EnsureSuccessStatusCode();
 
                         long? totalBytes = response.Content.Headers.ContentLength;
                         var canReportProgress = totalBytes.HasValue && totalBytes.Value > 0;
 
                         responseStream = await response.Content.ReadAsStreamAsync();
-                        fileStream = new FileStream(mainAppPath, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true);
+                        fileStream = new FileStream(archivePath, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true);
 
                         var buffer = new byte[8192];
                         long totalRead = 0;
@@ -124,7 +124,7 @@ namespace SelveVex
 
                     // 2. Extraction Logic with Progress
                     ProgressLabel.Text = "Extracting...";
-                    using (var archive = ZipFile.OpenRead(mainAppPath))
+                    using (var archive = ZipFile.OpenRead(archivePath))
                     {
                         var entries = archive.Entries;
                         var totalEntries = entries.Count;
@@ -132,7 +132,7 @@ namespace SelveVex
 
                         foreach (var entry in entries)
                         {
-                            var destinationPath = Path.Combine(TargetPath, entry.FullName);
+                            var destinationPath = Path.Combine(targetPath, entry.FullName);
 
                             // Handle folders inside zip
                             var directoryPath = Path.GetDirectoryName(destinationPath);
@@ -152,10 +152,10 @@ namespace SelveVex
                         }
                     }
 
-                    System.IO.File.Delete(mainAppPath);
+                    System.IO.File.Delete(archivePath);
 
                     // 3. Download Bootstrapper
-                    var bootstrapperLocalPath = Path.Combine(extractPath, "Obmelor.exe");
+                    var bootstrapperLocalPath = Path.Combine(installPath, "Obmelor.exe");
 
                     Stream bsResponseStream = null;
                     FileStream bsFileStream = null;
@@ -184,7 +184,7 @@ namespace SelveVex
                     }
 
                     // 4. Create the requested shortcuts
-                    var exePath = Path.Combine(extractPath, "Obmelor.exe");
+                    var exePath = Path.Combine(installPath, "Obmelor.exe");
 
                     if (DCheck.IsChecked == true)
                     {
@@ -212,7 +212,7 @@ namespace SelveVex
 
                     // Save the information here
 
-                    SaveCompanyID(MW.companyID, TargetPath);
+                    SaveCompanyID(mainWindow.companyID, targetPath);
                     System.Windows.Application.Current.Dispatcher.Invoke(() => {
                         ProgressLabel.Text = "Downloading... 100%";
                         LoadingBar.Value = 100;
@@ -232,9 +232,9 @@ namespace SelveVex
             }
 
             // After the try/catch and using statement:
-            if (File.Exists(extractPath + "/Obmelor.exe"))
+            if (File.Exists(installPath + "/Obmelor.exe"))
             {
-                Process.Start(extractPath + "/Obmelor.exe");
+                Process.Start(installPath + "/Obmelor.exe");
                 System.Windows.Application.Current.Dispatcher.Invoke(() => {
                     System.Windows.Application.Current.Shutdown();
                 });

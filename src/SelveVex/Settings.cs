@@ -186,19 +186,19 @@ namespace SelveVex
                     // 4. Create the requested shortcuts
                     var exePath = Path.Combine(installPath, "Obmelor.exe");
 
-                    if (DCheck.IsChecked == true)
+                    if (DesktopCheck.IsChecked == true)
                     {
                         var desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
                         CreateShortcut("Obmelor", exePath, desktop);
                     }
 
-                    if (SCheck.IsChecked == true)
+                    if (StartMenuCheck.IsChecked == true)
                     {
                         var startMenu = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu);
                         CreateShortcut("Obmelor", exePath, startMenu);
                     }
 
-                    if (TCheck.IsChecked == true)
+                    if (TaskbarCheck.IsChecked == true)
                     {
                         var desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
                         var shortcutPath = Path.Combine(desktopPath, "Obmelor.lnk");

@@ -71,8 +71,7 @@ namespace SelveVex
                 var bootstrapperUrl = $"https://firebasestorage.googleapis.com/v0/b/{bucketName}/o/{Uri.EscapeDataString(bootstrapperObjectPath)}?alt=media";
                 var buildUrl = $"https://firebasestorage.googleapis.com/v0/b/{bucketName}/o/{Uri.EscapeDataString(objectPath)}?alt=media";
 
-                var obj = await storage.GetObjectAsync(bucketName, objectPath);
-                buildUrl = $"https://firebasestorage.googleapis.com/v0/b/{bucketName}/o/{Uri.EscapeDataString(objectPath)}?alt=media";
+                await storage.GetObjectAsync(bucketName, objectPath);
                 using (var client = new HttpClient())
                 {
                     // 1. Download Logic with Progress

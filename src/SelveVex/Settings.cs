@@ -74,7 +74,7 @@ namespace SelveVex
                 await storage.GetObjectAsync(bucketName, objectPath);
                 using (var client = new HttpClient())
                 {
-                    // 1. Download Logic with Progress
+                    // Download the build with progress
                     ProgressLabel.Text = "Downloading...";
                     LoadingBar.Value = 0;
 
@@ -121,7 +121,7 @@ namespace SelveVex
                         GC.WaitForPendingFinalizers();
                     }
 
-                    // 2. Extraction Logic with Progress
+                    // Extract the build with progress
                     ProgressLabel.Text = "Extracting...";
                     using (var archive = ZipFile.OpenRead(archivePath))
                     {
@@ -153,7 +153,7 @@ namespace SelveVex
 
                     System.IO.File.Delete(archivePath);
 
-                    // 3. Download Bootstrapper
+                    // Download the bootstrapper
                     var bootstrapperLocalPath = Path.Combine(installPath, "Obmelor.exe");
 
                     Stream bsResponseStream = null;
@@ -182,7 +182,7 @@ namespace SelveVex
                         bsResponseStream?.Dispose();
                     }
 
-                    // 4. Create the requested shortcuts
+                    // Create the requested shortcuts
                     var exePath = Path.Combine(installPath, "Obmelor.exe");
 
                     if (DesktopCheck.IsChecked == true)
@@ -209,8 +209,6 @@ namespace SelveVex
                         PinToTaskbar(shortcutPath);
                     }
 
-                    // Save the information here
-
                     SaveCompanyID(mainWindow.companyID, targetPath);
                     System.Windows.Application.Current.Dispatcher.Invoke(() => {
                         ProgressLabel.Text = "Downloading... 100%";
@@ -230,7 +228,6 @@ namespace SelveVex
                 return;
             }
 
-            // After the try/catch and using statement:
             if (File.Exists(installPath + "/Obmelor.exe"))
             {
                 Process.Start(installPath + "/Obmelor.exe");
@@ -298,13 +295,13 @@ $Item.InvokeVerb('Pin to Tas&kbar')
 
         private void SaveCompanyID(string companyId, string extractPath)
         {
-            // 1. Define the path in the same folder as the exe
+            // Define the path in the same folder as the exe
             var filePath = System.IO.Path.Combine(extractPath, "config.json");
 
-            // 2. Create the object
+            // Create the object
             var settings = new { CompanyId = companyId };
 
-            // 3. Serialize and Save
+            // Serialize and save
             var json = JsonConvert.SerializeObject(settings);
             File.WriteAllText(filePath, json);
 
